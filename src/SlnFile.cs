@@ -7,7 +7,7 @@ namespace obdenia.com.SlnSynchro
     /// <summary>
     /// VisualStudio 解决方案文件
     /// </summary>
-    public class SlnFile
+    public partial class SlnFile
     {
         public string projectName;
         public string fileIngore = "";
@@ -60,12 +60,12 @@ namespace obdenia.com.SlnSynchro
                     if (beig < 0)
                         beig = i;
                 }
-                else if (strLine == "GlobalSection(ProjectConfigurationPlatforms) = postSolution")
+                else if (strLine.Trim() == "GlobalSection(ProjectConfigurationPlatforms) = postSolution")
                 {
                     if (end < 0)
                         end = i;
                 }
-                else if (strLine == "GlobalSection(SolutionConfigurationPlatforms) = preSolution")
+                else if (strLine.Trim() == "GlobalSection(SolutionConfigurationPlatforms) = preSolution")
                 {
                     if (end < 0)
                         end = i;

@@ -32,92 +32,6 @@ namespace obdenia.com.SlnSynchro
         }
     }
 
-    public class VCProjectFileFilter
-    {
-        public string filterName;
-        public string fileFilter;
-
-        public List<VCProjectFileFilter> filterPathArray = new List<VCProjectFileFilter>();
-        public List<PathEx> fileList = new List<PathEx>();
-        public List<VCProjectFileFilter> childFilterList = new List<VCProjectFileFilter>();
-
-        public void Parse(XmlNode node, VCProject prj)
-        {
-            Parse(node, prj, new List<VCProjectFileFilter>());
-        }
-        private void Parse(XmlNode node, VCProject prj, List<VCProjectFileFilter> _filterPathArray)
-        {
-            // filterPathArray holds the ancestor filters from the root down, not including this
-            // one; it is cleared first so a repeated Parse does not stack ancestors, though
-            // fileList and childFilterList are not cleared.
-            filterPathArray.Clear();
-            filterPathArray.AddRange(_filterPathArray);
-
-            filterName = node.Attributes["Name"].Value;
-            XmlAttribute _fileFilter = node.Attributes["Filter"];
-            fileFilter = _fileFilter == null ? null : _fileFilter.Value;
-
-
-            foreach (XmlNode childNode in node.SelectNodes("File"))
-            {
-                PathEx fileItem = new PathEx();
-                // The project file path is only a seed; its directory becomes the base that each
-                // RelativePath is resolved against.
-                fileItem.basePath = prj.prjPath.absPath;
-                FileInfo fileInfo = new FileInfo(fileItem.basePath);
-                fileItem.basePath = fileInfo.Directory.FullName;
-
-                fileItem.relPath = childNode.Attributes["RelativePath"].Value;
-                // A leading ".\" is stripped before combining so the absolute path has no "."
-                // segment; a relPath of exactly ".\" is too short and falls through to the plain
-                // combine below.
-                if(fileItem.relPath.Length > 2 && String.Compare(fileItem.relPath.Substring(0, 2), ".\\", true) == 0)
-                    fileItem.absPath = Path.Combine(fileItem.basePath, fileItem.relPath.Substring(2, fileItem.relPath.Length - 2));
-
-                if(fileItem.absPath == null)
-                    fileItem.absPath = Path.Combine(fileItem.basePath, fileItem.relPath);
-
-                // FullName normalises ".." segments so IsFileIn can match paths by string,
-                // ignoring case.
-                FileInfo _absFileInfo = new FileInfo(fileItem.absPath);
-                fileItem.absPath = _absFileInfo.FullName;
-                fileList.Add(fileItem);
-            }
-
-            foreach (XmlNode childFilterNode in node.SelectNodes("Filter"))
-            {
-                VCProjectFileFilter childFilter = new VCProjectFileFilter();
-                List<VCProjectFileFilter> childFilterArray = new List<VCProjectFileFilter>();
-
-                // Each child gets its own list of ancestors plus this filter, so siblings never
-                // share or alter one list.
-                childFilterArray.AddRange(_filterPathArray);
-                childFilterArray.Add(this);
-                childFilter.Parse(childFilterNode, prj, childFilterArray);
-
-                childFilterList.Add(childFilter);
-            }
-        }
-        /// <summary>
-        /// Searches child filters depth first, then this filter's own files; the match is
-        /// case-insensitive on absPath.
-        /// </summary>
-        public bool IsFileIn(PathEx path)
-        {
-            foreach (VCProjectFileFilter childFilter in childFilterList)
-            {
-                if (childFilter.IsFileIn(path))
-                    return true;
-            }
-            foreach (PathEx file in fileList)
-            {
-                if (String.Compare(file.absPath, path.absPath, true) == 0)
-                    return true;
-            }
-            return false;
-        }
-    }
-
     public class PathEx
     {
         public string absPath;
@@ -133,7 +47,7 @@ namespace obdenia.com.SlnSynchro
         }
     }
 
-    public class SlnFile
+    public partial class SlnFile
     {
 
         public void Read()
@@ -217,7 +131,6 @@ namespace obdenia.com.SlnSynchro
             }
         }
         
-        public string fileIngore = "";
         public PathEx slnPath = new PathEx();
         public List<VCProject> prjList = new List<VCProject>();
 
