@@ -33,7 +33,7 @@ namespace obdenia.com.SlnSynchro
                 return false;
             }
             List<string> strList = new List<string>();
-            FileStream fs = new FileStream(file, FileMode.Open);
+            FileStream fs = new FileStream(file, FileMode.Open, FileAccess.Read);
             StreamReader sr = new StreamReader(fs);
             string strOut;
             while (true)
@@ -72,7 +72,7 @@ namespace obdenia.com.SlnSynchro
                 }
             }
             //保存Global节
-            for (int i = end; i < strList.Count; i++)
+            for (int i = end; i >= 0 && i < strList.Count; i++)
             {
                 strGlobal.Add(strList[i]);
             }

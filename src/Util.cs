@@ -91,7 +91,7 @@ namespace obdenia.com.SlnSynchro
             else if (String.Compare(Path.GetExtension(slnPath.absPath), ".dsw", true) == 0)
             {
                 FileStream fs = new FileStream(slnPath.absPath, FileMode.Open, FileAccess.Read);
-                StreamReader fr = new StreamReader(fs);
+                StreamReader fr = new StreamReader(fs, System.Text.Encoding.Default);
                 while (true)
                 {
                     string lineText = fr.ReadLine();

@@ -36,9 +36,8 @@ namespace obdenia.com.SlnSynchro
             {
                 return false;
             }
-            // An empty entry, as produced by a trailing ';', builds an empty regex that matches
-            // every name, so the file is ignored.
-            string[] aP = this.fileIngore.Split(';');
+            // Empty entries, as produced by a trailing ';', are dropped.
+            string[] aP = this.fileIngore.Split(new char[] { ';' }, StringSplitOptions.RemoveEmptyEntries);
             foreach (string r in aP)
             {
                 try
@@ -307,8 +306,8 @@ namespace obdenia.com.SlnSynchro
         {
             List<string> strList = new List<string>();
             //全部读完
-            FileStream fs = new FileStream(this.prjPath.absPath, FileMode.Open);
-            StreamReader sr = new StreamReader(fs);
+            FileStream fs = new FileStream(this.prjPath.absPath, FileMode.Open, FileAccess.Read);
+            StreamReader sr = new StreamReader(fs, Encoding.Default);
             string strOut;
             while (true)
             {
@@ -477,7 +476,7 @@ namespace obdenia.com.SlnSynchro
             List<string> strList = new List<string>();
             //全部读完
             FileStream fs = new FileStream(prj.prjPath.absPath, FileMode.Open);
-            StreamReader sr = new StreamReader(fs);
+            StreamReader sr = new StreamReader(fs, Encoding.Default);
             string strOut;
             while (true)
             {
@@ -497,8 +496,7 @@ namespace obdenia.com.SlnSynchro
                 CheckFileExists_VC6(prj, strList, r);
             }
 
-            // Written back in the system ANSI code page. The reader used StreamReader's default
-            // encoding detection, so non-ASCII text may not round-trip.
+            // Read and written back in the system ANSI code page.
             File.WriteAllLines(prj.prjPath.absPath, strList.ToArray(), Encoding.Default);
         }
         /// <summary>
@@ -643,6 +641,9 @@ namespace obdenia.com.SlnSynchro
             // end in the file.
             int StartIndex = FindGroupBegin(strList, 0, strList.Count - 1);
             int EndIndex = FindGroupEnd(strList, 0, strList.Count - 1);
+            // With no group yet, the window is the line before "# End Target".
+            if (EndIndex < 0)
+                StartIndex = EndIndex = strList.IndexOf("# End Target") - 1;
             int groupBeginIndex = -1;
             int groupEndIndex = -1;
             int groupFilterIndex = -1;

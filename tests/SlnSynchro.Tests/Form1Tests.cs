@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Text;
 using System.Windows.Forms;
 using obdenia.com.SlnSynchro;
 using Xunit;
@@ -190,6 +191,16 @@ SOURCE=.\keep.cpp
         }
 
         [Fact]
+        public void OneSolution_WithoutConfigurationSection()
+        {
+            Write("plain.sln", Sln(@"prj\a.vcproj", @"prj\c.dsp").Split(new[] { "Global" }, StringSplitOptions.None)[0]);
+
+            Click(Path.Combine(dir, "plain.sln"), "", "");
+
+            Assert.Contains("SOURCE=.\\main.h", Read(@"prj\c.dsp"));
+        }
+
+        [Fact]
         public void TwoSolutions_SyncProjectOfSameNameIntoVc6Workspace()
         {
             Write("src.sln", Sln(@"prj\c.vcproj"));
@@ -206,6 +217,24 @@ SOURCE=.\keep.cpp
             Assert.DoesNotContain("old.cpp", dsp);
             Assert.Equal(SourceVcproj, Read(@"prj\a.vcproj"));
             Assert.Contains(@"项目<.\prj\c.dsp>删除文件:.\old.cpp", log);
+        }
+
+        /// <summary>
+        /// VC6 files are in the ANSI code page, Encoding.Default; the README's test command makes it GBK.
+        /// </summary>
+        [Fact]
+        public void TwoSolutions_Vc6FilesKeepTheirAnsiText()
+        {
+            Write("src.sln", Sln(@"prj\源.dsp"));
+            File.WriteAllText(Path.Combine(dir, "prj", "源.dsp"), TargetDsp.Replace("Source Files", "源文件").Replace("old", "新"), Encoding.Default);
+            File.WriteAllText(Path.Combine(dir, "prj", "目标.dsp"), TargetDsp.Replace("Source Files", "源文件").Replace("old", "旧"), Encoding.Default);
+            File.WriteAllText(Path.Combine(dir, "dst.dsw"), "Project: \"源\"=\".\\prj\\目标.dsp\" - Package Owner=<4>\r\n", Encoding.Default);
+
+            Click(Path.Combine(dir, "src.sln"), Path.Combine(dir, "dst.dsw"), "");
+
+            Assert.Contains("# Begin Group \"源文件\"|# PROP Default_Filter \"cpp;c\"|# Begin Source File|SOURCE=.\\main.cpp|# End Source File|"
+                + "# Begin Source File|SOURCE=.\\keep.cpp|# End Source File|# Begin Source File|SOURCE=.\\新.cpp|# End Source File|# End Group",
+                string.Join("|", File.ReadAllLines(Path.Combine(dir, "prj", "目标.dsp"), Encoding.Default).Where(l => l != "")));
         }
 
         [Fact]
