@@ -127,14 +127,14 @@ SOURCE=.\keep.cpp
             Directory.Delete(dir, true);
         }
 
-        void Write(string name, string text)
+        void Write(string name, string text, Encoding encoding = null)
         {
-            File.WriteAllText(Path.Combine(dir, name.Replace('\\', '/')), text);
+            File.WriteAllText(Path.Combine(dir, name.Replace('\\', '/')), text, encoding ?? new UTF8Encoding(false));
         }
 
-        string Read(string name)
+        string Read(string name, Encoding encoding = null)
         {
-            return File.ReadAllText(Path.Combine(dir, name.Replace('\\', '/')));
+            return File.ReadAllText(Path.Combine(dir, name.Replace('\\', '/')), encoding ?? Encoding.UTF8);
         }
 
         T Find<T>(string name) where T : Control
@@ -226,15 +226,15 @@ SOURCE=.\keep.cpp
         public void TwoSolutions_Vc6FilesKeepTheirAnsiText()
         {
             Write("src.sln", Sln(@"prj\源.dsp"));
-            File.WriteAllText(Path.Combine(dir, "prj", "源.dsp"), TargetDsp.Replace("Source Files", "源文件").Replace("old", "新"), Encoding.Default);
-            File.WriteAllText(Path.Combine(dir, "prj", "目标.dsp"), TargetDsp.Replace("Source Files", "源文件").Replace("old", "旧"), Encoding.Default);
-            File.WriteAllText(Path.Combine(dir, "dst.dsw"), "Project: \"源\"=\".\\prj\\目标.dsp\" - Package Owner=<4>\r\n", Encoding.Default);
+            Write(@"prj\源.dsp", TargetDsp.Replace("Source Files", "源文件").Replace("old", "新"), Encoding.Default);
+            Write(@"prj\目标.dsp", TargetDsp.Replace("Source Files", "源文件").Replace("old", "旧"), Encoding.Default);
+            Write("dst.dsw", "Project: \"源\"=\".\\prj\\目标.dsp\" - Package Owner=<4>\r\n", Encoding.Default);
 
             Click(Path.Combine(dir, "src.sln"), Path.Combine(dir, "dst.dsw"), "");
 
             Assert.Contains("# Begin Group \"源文件\"|# PROP Default_Filter \"cpp;c\"|# Begin Source File|SOURCE=.\\main.cpp|# End Source File|"
                 + "# Begin Source File|SOURCE=.\\keep.cpp|# End Source File|# Begin Source File|SOURCE=.\\新.cpp|# End Source File|# End Group",
-                string.Join("|", File.ReadAllLines(Path.Combine(dir, "prj", "目标.dsp"), Encoding.Default).Where(l => l != "")));
+                string.Join("|", Read(@"prj\目标.dsp", Encoding.Default).Split('\r', '\n').Where(l => l != "")));
         }
 
         [Fact]
