@@ -951,9 +951,8 @@ namespace obdenia.com.SlnSynchro
         //更新父子节点关系
         private void UpdateRelVS2010(VCProjectFileFilter filter)
         {
-            string str = filter.filterName;
             // Splits on '\'; for example "A\B" gives the name B with parent A.
-            string[] tmp = str.Split('\\');
+            string[] tmp = filter.filterName.Split('\\');
             if (tmp.Length == 1)
                 return;// 已经是根了
             else if (tmp.Length > 1)
@@ -987,8 +986,7 @@ namespace obdenia.com.SlnSynchro
         }
         private void AddToFilterVS2010(PathEx path, string filter)
         {
-            string str = filter;
-            string[] tmp = str.Split('\\');
+            string[] tmp = filter.Split('\\');
             this.AddToFilterVS2010(filterList, path, tmp, 0);
         }
         private void AddToFilterVS2010(string file, string filter)
@@ -1010,12 +1008,10 @@ namespace obdenia.com.SlnSynchro
             string nameNode = "";
             if (string.Compare(ext, ".h", true) == 0)
             {
-                ext = "h";
                 nameNode = "ClInclude";
             }
             else if (string.Compare(ext, ".c", true) == 0 || string.Compare(ext, ".cpp", true) == 0)
             {
-                ext = "cpp";
                 nameNode = "ClCompile";
             }
             else
@@ -1117,9 +1113,7 @@ namespace obdenia.com.SlnSynchro
             List<XmlNode> childList = SelectNodes(node0, "Filter");
             foreach (XmlNode cNode in childList)
             {
-                VCProjectFileFilter filter = new VCProjectFileFilter();
-                filter.filterName = cNode.Attributes["Include"].Value;
-                if (string.Compare(filter.filterName, filterNameEx, true) == 0)
+                if (string.Compare(cNode.Attributes["Include"].Value, filterNameEx, true) == 0)
                 {
                     return cNode;
                 }
@@ -1147,12 +1141,10 @@ namespace obdenia.com.SlnSynchro
             string nameNode = "";
             if (string.Compare(ext, ".h", true) == 0)
             {
-                ext = "h";
                 nameNode = "ClInclude";
             }
             else if (string.Compare(ext, ".c", true) == 0 || string.Compare(ext, ".cpp", true) == 0)
             {
-                ext = "cpp";
                 nameNode = "ClCompile";
             }
             else
