@@ -85,10 +85,10 @@ namespace obdenia.com.SlnSynchro
             prjGuid = guid;
             // Skips past ") to the '=' and then reads the first quoted value after it as the
             // project name.
-            int nName_End = line.IndexOf("=", nGUID_End + 2);
-            if (nName_End < 0)
+            int nEqualPos = line.IndexOf("=", nGUID_End + 2);
+            if (nEqualPos < 0)
                 return false;
-            int nNamePos = line.IndexOf("\"", nName_End + 1);
+            int nNamePos = line.IndexOf("\"", nEqualPos + 1);
             if (nNamePos < 0)
                 return false;
             int nName_Last = line.IndexOf("\"", nNamePos + 1);
@@ -98,10 +98,10 @@ namespace obdenia.com.SlnSynchro
 
             // The path is the quoted value after the comma that follows the name, and it is taken
             // relative to the .sln folder.
-            int nPathEnd = line.IndexOf(",", nName_Last + 1);
-            if (nPathEnd < 0)
+            int nCommaPos = line.IndexOf(",", nName_Last + 1);
+            if (nCommaPos < 0)
                 return false;
-            int nPathStart = line.IndexOf("\"", nPathEnd + 1);
+            int nPathStart = line.IndexOf("\"", nCommaPos + 1);
             if (nPathStart < 0)
                 return false;
             int nPathLast = line.IndexOf("\"", nPathStart + 1);
@@ -259,14 +259,14 @@ namespace obdenia.com.SlnSynchro
                     return node;
                 }
             }
-            XmlElement m_EleAdd = parNode.OwnerDocument.CreateElement("Filter");
-            m_EleAdd.SetAttribute("Name", filter.filterName);
+            XmlElement newEle = parNode.OwnerDocument.CreateElement("Filter");
+            newEle.SetAttribute("Name", filter.filterName);
             if (filter.fileFilter != null)
             {
-                m_EleAdd.SetAttribute("Filter", filter.fileFilter);
+                newEle.SetAttribute("Filter", filter.fileFilter);
             }
-            parNode.AppendChild(m_EleAdd);
-            return m_EleAdd;
+            parNode.AppendChild(newEle);
+            return newEle;
         }
         /// <summary>
         /// Walks or creates each ancestor group in order, then the group itself, so the whole path
